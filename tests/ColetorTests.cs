@@ -24,7 +24,7 @@ public class ColetorTests {
     Environment.SetEnvironmentVariable("LD_PRELOAD", Path.Combine(Bin, "libkernel32.so"));
   }
 
-  public static Process Start(string program, string arguments) {
+  internal static Process Start(string program, string arguments) {
     var start = new ProcessStartInfo(program, arguments) {
       UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
     };
@@ -33,7 +33,7 @@ public class ColetorTests {
 
   // The collector binds its port exclusively, which Linux refuses for a minute after the collector
   // has closed a connection first (TIME_WAIT), as it does after answering the installer.
-  public static void WaitForPort() {
+  internal static void WaitForPort() {
     for (int wait = 0; ; wait++) {
       var listener = new TcpListener(IPAddress.Loopback, 37851) { ExclusiveAddressUse = true };
       try {
@@ -48,7 +48,7 @@ public class ColetorTests {
   }
 
   // Sends one raw request once the port answers, and returns all that comes back.
-  public static string Ask(string request) {
+  internal static string Ask(string request) {
     for (int attempt = 0; ; attempt++) {
       try {
         using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
@@ -69,14 +69,14 @@ public class ColetorTests {
     }
   }
 
-  public static void AssertReading(string json) {
+  internal static void AssertReading(string json) {
     var reading = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
     Assert.Equal(1, reading["version"]);
     long usable = Convert.ToInt64(reading["usable"]), available = Convert.ToInt64(reading["available"]);
     Assert.True(available > 0 && available <= usable, json);
   }
 
-  public static void AssertAnswers(string reply) {
+  internal static void AssertAnswers(string reply) {
     Assert.StartsWith("HTTP/1.1 200 OK\r\n" + Cors, reply);
     AssertReading(reply.Substring(reply.IndexOf("\r\n\r\n") + 4));
   }
@@ -124,7 +124,7 @@ public class ColetorTests {
   }
 
   // Ends the mono-service whose lock file is given, and waits until it has let go of the port.
-  public static void Stop(string lockFile) {
+  internal static void Stop(string lockFile) {
     if (!File.Exists(lockFile)) return;
     Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
     for (int wait = 0; File.Exists(lockFile) && wait < 100; wait++) Thread.Sleep(100);
