@@ -18,7 +18,6 @@ public class InstaladorTests : IDisposable {
 
   public InstaladorTests() {
     Dispose();
-    ColetorTests.WaitForPort();
     Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
   }
 
@@ -60,6 +59,7 @@ public class InstaladorTests : IDisposable {
       chave.SetValue("2", "https://dois.example");
     }
     string[] esperados = { "1=https://um.example", "2=https://dois.example", "3=" + ColetorTests.Portal };
+    ColetorTests.WaitForPort();
     for (int vez = 0; vez < 2; vez++) {
       Instalar();
       Assert.Equal(File.ReadAllBytes(Path.Combine(ColetorTests.Bin, "Coletor.exe")), File.ReadAllBytes(Arquivo));
