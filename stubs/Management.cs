@@ -46,8 +46,8 @@ namespace System.Management
             {
                 if (key == null) return results;
                 ManagementObject service = new ManagementObject();
-                foreach (string field in match.Groups[1].Value.Split(','))
-                    service[field.Trim()] = key.GetValue(field.Trim());
+                foreach (string field in Regex.Split(match.Groups[1].Value.Trim(), @"\s*,\s*"))
+                    service[field] = key.GetValue(field);
                 // Create takes "Automatic", but Win32_Service reports that start mode as "Auto".
                 if ("Automatic".Equals(service["StartMode"])) service["StartMode"] = "Auto";
                 results.Add(service);
@@ -75,10 +75,12 @@ namespace System.Management
         {
             ManagementBaseObject result = new ManagementBaseObject();
             result["ReturnValue"] = 23u;
+            string name = (string)parameters["Name"];
             using (RegistryKey services = Registry.LocalMachine.CreateSubKey(Services))
             {
-                if (services.OpenSubKey((string)parameters["Name"]) != null) return result;
-                using (RegistryKey service = services.CreateSubKey((string)parameters["Name"]))
+                using (RegistryKey existing = services.OpenSubKey(name))
+                    if (existing != null) return result;
+                using (RegistryKey service = services.CreateSubKey(name))
                     foreach (KeyValuePair<string, object> parameter in parameters.Properties)
                         service.SetValue(parameter.Key, Convert.ToString(parameter.Value));
             }
