@@ -1,4 +1,4 @@
-/* Stand-in for the four kernel32.dll calls that 002_part/src/Collector.cs imports, which Linux lacks.
+/* Stand-in for the four kernel32.dll calls that Coletor/src/Collector.cs imports, which Linux lacks.
    It reads this machine's figures from /proc and /sys; a figure that can't be had answers failure.
    Mono maps kernel32.dll into the process itself, so load it with LD_PRELOAD=/abs/path/libkernel32.so. */
 #include <dirent.h>
