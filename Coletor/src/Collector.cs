@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -142,7 +143,7 @@ internal sealed class Collector : ServiceBase {
         if (!header.EndsWith("\r\n\r\n", StringComparison.Ordinal)) return;
         string[] lines = header.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         if (lines.Length < 3) return;
-        var headers = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         for (int i = 1; i < lines.Length; i++) {
           int colon = lines[i].IndexOf(':');
           if (colon < 1) return;
